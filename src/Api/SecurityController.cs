@@ -292,7 +292,7 @@ public sealed class SecurityController : ControllerBase
         }
 
         var chats = await TelegramChannel.DetectChatsAsync(Http, token, CancellationToken.None).ConfigureAwait(false);
-        return chats.Select(c => new TelegramChat { Id = c.Id, Name = c.Name }).ToList();
+        return chats.Select(c => new TelegramChat { Id = c.Id, Name = c.Title }).ToList();
     }
 
     [HttpPost("Refresh")]

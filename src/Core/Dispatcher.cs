@@ -199,6 +199,50 @@ public sealed class Dispatcher(RuleEngine engine, Store store, System.Collection
         await SendAllAsync(Untrusted.Clean(title, 250), Untrusted.CleanText(body, 6000), Severity.High, settings, null, cancellationToken).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// Called every minute: sends a pending flood summary once its window has passed, and once a
+    /// day, at DigestHour, the digest of the alerts held back.
+    /// </summary>
+    public async Task TickAsync(DateTimeOffset now, CancellationToken cancellationToken = default)
+    {
+        if (!licensed()) {
+            return;
+        }
+
+        var config = settings();
+        // The engine's sliding windows are pruned here too, so long-running instances stay small.
+        Engine.Prune(now);
+        await FlushFloodAsync(now, config, cancellationToken).ConfigureAwait(false);
+        if (_localHour(now) != Math.Clamp(config.DigestHour, 0, 23) || now - _lastDigest < TimeSpan.FromHours(23)) {
+            return;
+        }
+
+        System.Collections.Generic.List<Alert> held;
+        int dropped;
+        lock (_digestGate) {
+            if (_digest.Count == 0 && _digestDropped == 0) {
+                return;
+            }
+            held = [.. _digest];
+            dropped = _digestDropped;
+            _digest.Clear();
+            _digestDropped = 0;
+            _lastDigest = now;
+        }
+
+        var count = held.Count + dropped;
+        var title = "🛡 " + Localizer.T($"Rezumat zilnic: {count} alerte", $"Daily digest: {count} alerts");
+        var body = string.Join("\n", held.Select(a => AlertText.Icon(a.Severity) + " " + AlertText.SeverityName(a.Severity) + " · "
+            + a.At.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " · " + a.Title));
+        if (dropped > 0) {
+            body += "\n" + Localizer.T($"Încă {dropped} alerte nu au încăput în rezumat.", $"{dropped} more alerts did not fit in the digest.");
+        }
+        body += "\n" + Localizer.T("Server: ", "Server: ") + server();
+        // Sent at the highest severity it holds, so each channel's threshold still applies.
+        var severity = held.Count > 0 ? held.Max(a => a.Severity) : Severity.Info;
+        await SendAllAsync(Untrusted.Clean(title, 250), Untrusted.CleanText(body, 6000), severity, config, null, cancellationToken).ConfigureAwait(false);
+    }
+
     private async Task SendAllAsync(string title, string body, Severity severity, PluginConfiguration settings,
         System.Collections.Generic.List<string>? delivered, CancellationToken cancellationToken)
     {

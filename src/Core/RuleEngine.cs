@@ -217,7 +217,7 @@ public sealed partial class RuleEngine
                     break;
 
                 case EventKind.PasswordChanged:
-                    Add(alerts, settings, "R9", e.IsAdmin ? Severity.High : Severity.Low, "password:" + e.UserId, e,
+                    Add(alerts, settings, "R9", e.IsAdmin ? Severity.High : Severity.Info, "password:" + e.UserId, e,
                         Localizer.T("Parolă schimbată: " + e.UserName,"Password changed: " + e.UserName) + (e.IsAdmin ? Localizer.T(" (administrator)", " (administrator)") : string.Empty),
                         Localizer.T("Dacă schimbarea nu e făcută de titularul contului, contul poate fi compromis.",
                             "If the account owner did not make this change, the account may be compromised."));

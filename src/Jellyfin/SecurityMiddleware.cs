@@ -124,8 +124,8 @@ namespace SecurityNotifications.Jellyfin
                 var header = context.Request.Headers.Authorization.ToString();
                 if (string.IsNullOrEmpty(header)) header = context.Request.Headers["X-Emby-Authorization"].ToString();
                 // Only quoted values are captured, and keys match case-sensitively. A repeated key
-                // makes ToDictionary throw, which drops the whole event in the catch below.
-                var fields = AuthField().Matches(header)
+                // keeps its first value.
+                var fields = AuthField().Matches(header).DistinctBy(m => m.Groups["key"].Value, StringComparer.Ordinal)
                     .ToDictionary(m => m.Groups["key"].Value, m => Uri.UnescapeDataString(m.Groups["value"].Value), StringComparer.Ordinal);
 
                 host.Post(new SecurityEvent

@@ -34,9 +34,9 @@ public sealed class LogsController : ControllerBase
     /// Picks the most recently written file among both name patterns, and returns null when the log
     /// directory does not exist.
     /// </summary>
-    private FileInfo? CurrentLog()
+    internal static FileInfo? CurrentLog(IApplicationPaths paths)
     {
-        var dir = new DirectoryInfo(_paths.LogDirectoryPath);
+        var dir = new DirectoryInfo(paths.LogDirectoryPath);
         if (!dir.Exists) return null;
         return dir.GetFiles("embyserver*.txt")
             .Concat(dir.GetFiles("*.log"))
@@ -44,7 +44,7 @@ public sealed class LogsController : ControllerBase
             .FirstOrDefault();
     }
 
-    private static IEnumerable<string> ReadShared(FileInfo f)
+    internal static IEnumerable<string> ReadShared(FileInfo f)
     {
         // The server keeps writing to its log, so the file is opened with ReadWrite and Delete
         // sharing; a plain read would fail while it is held open or being rotated.
@@ -58,7 +58,7 @@ public sealed class LogsController : ControllerBase
     /// A line counts as the plugin's if it contains any of these strings in any letter case: the
     /// display name, the name without spaces, or the plugin namespace.
     /// </summary>
-    private static readonly string[] Markers =
+    internal static readonly string[] Markers =
     {
         "Security Notifications",
         "Security Notifications".Replace(" ", string.Empty),
@@ -111,7 +111,7 @@ public sealed class LogsController : ControllerBase
     public object GetPluginLogTail([FromQuery] GetPluginLogTail? request)
     {
         request ??= new GetPluginLogTail();
-        var file = CurrentLog();
+        var file = CurrentLog(_paths);
         if (file == null) return new PluginLogTail { File = "—", Text = Localizer.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found.") };
         // Only the plugin's lines are counted and kept, so TotalLines reports those lines rather
         // than the whole file.
@@ -132,7 +132,7 @@ public sealed class LogsController : ControllerBase
     public object GetPluginLogExport([FromQuery] GetPluginLogExport? request)
     {
         request ??= new GetPluginLogExport();
-        var file = CurrentLog() ?? throw new FileNotFoundException(Localizer.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found."));
+        var file = CurrentLog(_paths) ?? throw new FileNotFoundException(Localizer.T("Jurnalul Jellyfin nu a fost găsit.", "The Jellyfin log was not found."));
         // The server id is empty when the gate has no client, and the export still goes ahead.
         var header = $"# {"Security Notifications"} {LicenseConfig.PluginVersion} · Jellyfin log {file.Name} · exportat {DateTimeOffset.UtcNow:u} · server {LicenseGate.Client?.ServerId}\n";
         // Exportul complet: toate liniile, fiecare redactată. Altfel doar liniile plugin-ului.
