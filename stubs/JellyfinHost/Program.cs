@@ -1,0 +1,1 @@
+var app = JellyfinHost.StandInHost.Build(args); app.Run();

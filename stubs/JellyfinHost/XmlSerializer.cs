@@ -1,0 +1,30 @@
+// Stand-in for Jellyfin's IXmlSerializer, over System.Xml.Serialization.
+using MediaBrowser.Model.Serialization;
+
+namespace JellyfinHost;
+
+public sealed class XmlSerializer : IXmlSerializer
+{
+    public object? DeserializeFromStream(Type type, Stream stream) => new System.Xml.Serialization.XmlSerializer(type).Deserialize(stream);
+
+    public void SerializeToStream(object obj, Stream stream) => new System.Xml.Serialization.XmlSerializer(obj.GetType()).Serialize(stream, obj);
+
+    public void SerializeToFile(object obj, string file)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        using var stream = File.Create(file);
+        SerializeToStream(obj, stream);
+    }
+
+    public object? DeserializeFromFile(Type type, string file)
+    {
+        using var stream = File.OpenRead(file);
+        return DeserializeFromStream(type, stream);
+    }
+
+    public object? DeserializeFromBytes(Type type, byte[] buffer)
+    {
+        using var stream = new MemoryStream(buffer);
+        return DeserializeFromStream(type, stream);
+    }
+}
