@@ -1,6 +1,7 @@
 // Stand-in for the Jellyfin server's start: builds the web host, creates the plugin, registers its
 // services, and serves the routes whose traffic and events the plugin watches, with Jellyfin's
 // JSON and error conventions.
+using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
 using System.Security;
@@ -46,7 +47,7 @@ public static partial class StandInHost
 
     public sealed record ForgotPasswordPin(string Pin);
 
-    [GeneratedRegex("(?<key>Client|Device|DeviceId)=\"(?<value>[^\"]*)\"", RegexOptions.CultureInvariant)]
+    [GeneratedRegex("(?<key>Client|Device|DeviceId|Token)=\"(?<value>[^\"]*)\"", RegexOptions.CultureInvariant)]
     private static partial Regex AuthField();
 
     /// <summary>Builds the host: --data (default ./jellyfin-data), --version, --admin name:password, --urls.</summary>
@@ -109,6 +110,7 @@ public static partial class StandInHost
         app.Services.GetRequiredService<UserManager>().Add(admin[0], admin.Length > 1 ? admin[1] : string.Empty, admin: true);
 
         app.Use(MapErrorsAsync);
+        app.Use((context, next) => ForwardedClientAsync(context, next, configuration));
         app.MapControllers();
         MapPages(app, plugin);
         MapUsers(app);
@@ -151,6 +153,46 @@ public static partial class StandInHost
         }
     }
 
+    /// <summary>
+    /// Jellyfin's forwarded headers: only when the peer is one of the network configuration's
+    /// KnownProxies, the first address of X-Forwarded-For (else X-Real-IP) becomes the client.
+    /// </summary>
+    private static Task ForwardedClientAsync(HttpContext context, RequestDelegate next, ConfigurationManager configuration)
+    {
+        var peer = context.GetNormalizedRemoteIP();
+        var forwarded = context.Request.Headers["X-Forwarded-For"].ToString();
+        if (forwarded.Length == 0)
+        {
+            forwarded = context.Request.Headers["X-Real-IP"].ToString();
+        }
+
+        if ((configuration.GetNetworkConfiguration().KnownProxies ?? []).Any(p => IPAddress.TryParse(p, out var proxy)
+                ? proxy.Equals(peer)
+                : IPNetwork.TryParse(p, out var network) && network.Contains(peer))
+            && IPAddress.TryParse(forwarded.Split(',')[0].Trim(), out var client))
+        {
+            context.Connection.RemoteIpAddress = client;
+        }
+
+        return next(context);
+    }
+
+    /// <summary>The quoted Client, Device, DeviceId and Token of the Authorization header; a repeated key keeps its first value.</summary>
+    private static Dictionary<string, string> AuthFields(HttpContext context) =>
+        AuthField().Matches(context.Request.Headers.Authorization.ToString()).DistinctBy(m => m.Groups["key"].Value)
+            .ToDictionary(m => m.Groups["key"].Value, m => Uri.UnescapeDataString(m.Groups["value"].Value));
+
+    private static SessionStartedEventArgs SessionStarted(SessionInfoDto session, string ip) => new(new SessionInfo(null!, NullLogger.Instance)
+    {
+        Id = session.Id,
+        UserId = session.UserId,
+        UserName = session.UserName,
+        RemoteEndPoint = ip,
+        Client = session.Client,
+        DeviceName = session.DeviceName,
+        DeviceId = session.DeviceId,
+    });
+
     private static void MapPages(WebApplication app, Plugin plugin)
     {
         app.MapGet("/Plugins/{id}/Configuration", (Guid id) => id == plugin.Id ? Results.Json(plugin.Configuration) : Results.NotFound());
@@ -177,6 +219,8 @@ public static partial class StandInHost
 
     private static void MapUsers(WebApplication app)
     {
+        // Each access token handed out, with the sign-in's user, client and device.
+        var sessions = new ConcurrentDictionary<string, SessionInfoDto>(StringComparer.Ordinal);
         app.MapPost("/Users/AuthenticateByName", async (HttpContext context, Credentials body, UserManager users, IEventManager events) =>
         {
             var ip = context.GetNormalizedRemoteIP().ToString();
@@ -186,9 +230,7 @@ public static partial class StandInHost
                 return Results.Text("Invalid username or password entered.", statusCode: StatusCodes.Status401Unauthorized);
             }
 
-            var header = context.Request.Headers.Authorization.ToString();
-            var fields = AuthField().Matches(header).DistinctBy(m => m.Groups["key"].Value)
-                .ToDictionary(m => m.Groups["key"].Value, m => Uri.UnescapeDataString(m.Groups["value"].Value));
+            var fields = AuthFields(context);
             var session = new SessionInfoDto
             {
                 Id = Guid.NewGuid().ToString("N"),
@@ -206,18 +248,22 @@ public static partial class StandInHost
                 AccessToken = Guid.NewGuid().ToString("N"),
                 ServerId = context.RequestServices.GetRequiredService<IServerApplicationHost>().SystemId,
             };
+            sessions[result.AccessToken] = session;
             await events.PublishAsync(new AuthenticationResultEventArgs(result)).ConfigureAwait(false);
-            await events.PublishAsync(new SessionStartedEventArgs(new SessionInfo(null!, NullLogger.Instance)
-            {
-                Id = session.Id,
-                UserId = user.Id,
-                UserName = user.Username,
-                RemoteEndPoint = ip,
-                Client = session.Client,
-                DeviceName = session.DeviceName,
-                DeviceId = session.DeviceId,
-            })).ConfigureAwait(false);
+            await events.PublishAsync(SessionStarted(session, ip)).ConfigureAwait(false);
             return Results.Json(result);
+        });
+        // A client that holds a token reports in: its session starts, whatever the account's state is now.
+        app.MapPost("/Sessions/Capabilities/Full", async (HttpContext context, IEventManager events) =>
+        {
+            var token = AuthFields(context).GetValueOrDefault("Token") ?? context.Request.Headers["X-Emby-Token"].ToString();
+            if (!sessions.TryGetValue(token, out var session))
+            {
+                return Results.Unauthorized();
+            }
+
+            await events.PublishAsync(SessionStarted(session, context.GetNormalizedRemoteIP().ToString())).ConfigureAwait(false);
+            return Results.NoContent();
         });
         app.MapPost("/Users/New", async (NewUser body, UserManager users) =>
         {

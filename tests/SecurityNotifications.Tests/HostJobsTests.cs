@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
 using JellyfinHost;
 using Microsoft.AspNetCore.Builder;
@@ -14,13 +15,18 @@ namespace SecurityNotifications.Tests;
 /// </summary>
 public sealed class HostJobsTests : IAsyncLifetime
 {
-    private readonly Wiring _wiring = new();
+    private const string TorExit = "185.220.101.7";
+
+    // R7 looks addresses up in the host's own threat lists.
+    private readonly Wiring _wiring = new(ip => SecurityHost.Instance?.Threats.Match(ip));
     private WebApplication _app = null!;
     private HttpClient _http = null!;
 
     public async Task InitializeAsync()
     {
         _app = StandInHost.Build(["--urls", "http://127.0.0.1:0", "--data", Temp.Folder()]);
+        Directory.CreateDirectory(Plugin.Instance!.GeoDirectory);
+        await File.WriteAllTextAsync(Path.Combine(Plugin.Instance.GeoDirectory, "tor-exits.txt"), TorExit + "\n");
         await _app.StartAsync();
         // Tests begin behind the licence check: the host's dispatcher is swapped for a licensed one.
         typeof(SecurityHost).GetProperty(nameof(SecurityHost.Dispatcher))!.SetValue(SecurityHost.Instance, _wiring.Dispatcher);
@@ -50,11 +56,16 @@ public sealed class HostJobsTests : IAsyncLifetime
         throw new Xunit.Sdk.XunitException($"No {rule} alert with \"{titlePart}\"; history: " + string.Join(" | ", _wiring.Store.Snapshot().Select(a => a.Rule + " " + a.Title)));
     }
 
-    private Task<HttpResponseMessage> SignIn(string user, string password)
+    private Task<HttpResponseMessage> SignIn(string user, string password, string? forwardedFor = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, "/Users/AuthenticateByName") { Content = JsonContent.Create(new { Username = user, Pw = password }) };
         // A client that repeats a key in its Authorization header is still counted.
         request.Headers.TryAddWithoutValidation("Authorization", "MediaBrowser Client=\"Bot\", Client=\"Bot 2\", Device=\"Box\", DeviceId=\"dev1\"");
+        if (forwardedFor is not null)
+        {
+            request.Headers.Add("X-Forwarded-For", forwardedFor);
+        }
+
         return _http.SendAsync(request);
     }
 
@@ -121,5 +132,43 @@ public sealed class HostJobsTests : IAsyncLifetime
         spoofed.Headers.Add("X-Forwarded-For", "127.0.0.1");
         await _http.SendAsync(spoofed);
         await Expect("R19", "Spoofed proxy headers from 127.0.0.1");
+    }
+
+    [Fact]
+    public async Task ClientsBehindAKnownProxyAreSeenByTheirOwnAddress()
+    {
+        await _http.PostAsJsonAsync("/System/Configuration/network", new { KnownProxies = new[] { "127.0.0.1" } });
+        Assert.Equal(HttpStatusCode.OK, (await SignIn("admin", "admin", TorExit + ", 10.0.0.1")).StatusCode);
+        Assert.Equal(TorExit, (await Expect("R7", "Sign-in from Tor: admin")).Ip);
+
+        // A peer that is not a known proxy keeps its own address, and its header is spoofed.
+        using var other = new HttpClient(new SocketsHttpHandler
+        {
+            ConnectCallback = async (context, token) =>
+            {
+                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+                await socket.ConnectAsync(context.DnsEndPoint, token);
+                return new NetworkStream(socket, ownsSocket: true);
+            },
+        }) { BaseAddress = _http.BaseAddress };
+        var spoofed = new HttpRequestMessage(HttpMethod.Post, "/Users/ForgotPassword") { Content = JsonContent.Create(new { EnteredUsername = "admin" }) };
+        spoofed.Headers.Add("X-Forwarded-For", TorExit);
+        await other.SendAsync(spoofed);
+        await Expect("R19", "Spoofed proxy headers from 127.0.0.2");
+        Assert.Contains("requested from 127.0.0.2", (await Expect("R20", "Forgot password")).Detail, StringComparison.Ordinal);
+    }
+
+    [Fact]
+    public async Task SessionResumedByADisabledAccountIsReported()
+    {
+        var created = await (await _http.PostAsJsonAsync("/Users/New", new { Name = "dave", Password = "pw" })).Content.ReadFromJsonAsync<JsonElement>();
+        var signedIn = await (await SignIn("dave", "pw")).Content.ReadFromJsonAsync<JsonElement>();
+        await _http.PostAsJsonAsync($"/Users/{created.GetProperty("Id").GetString()}/Policy", new { IsDisabled = true, AuthenticationProviderId = "a", PasswordResetProviderId = "b" });
+
+        var report = new HttpRequestMessage(HttpMethod.Post, "/Sessions/Capabilities/Full");
+        report.Headers.Add("X-Emby-Token", signedIn.GetProperty("AccessToken").GetString());
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.SendAsync(report)).StatusCode);
+        await Expect("R17", "Session of a disabled account: dave");
     }
 }
