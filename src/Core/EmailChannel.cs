@@ -6,13 +6,16 @@ using System.Net.Mail;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using MailKit.Net.Smtp;
+using MailKit.Security;
 using Microsoft.Extensions.Logging;
+using MimeKit;
 using SecurityNotifications.Localization;
 
 namespace SecurityNotifications.Core;
 
 /// <summary>
-/// E-mail prin SMTP (cu SSL dacă e cerut STARTTLS sau portul e 465) sau, dacă e aleasă, prin funcția de trimitere a înregistrării.
+/// E-mail prin SMTP (cu STARTTLS dacă e cerut, cu TLS de la conectare pe portul 465) sau, dacă e aleasă, prin funcția de trimitere a înregistrării.
 /// </summary>
 public sealed class EmailChannel : INotificationChannel
 {
@@ -95,17 +98,18 @@ public sealed class EmailChannel : INotificationChannel
         message.BodyEncoding = Encoding.UTF8;
         message.SubjectEncoding = Encoding.UTF8;
 
-        using var client = new SmtpClient(settings.SmtpHost.Trim(), settings.SmtpPort)
+        // Port 465 expects TLS from the first byte; STARTTLS upgrades a plain connection.
+        using var client = new MailKit.Net.Smtp.SmtpClient { Timeout = 30_000 };
+        await client.ConnectAsync(settings.SmtpHost.Trim(), settings.SmtpPort,
+            settings.SmtpPort == 465 ? SecureSocketOptions.SslOnConnect : settings.SmtpStartTls ? SecureSocketOptions.StartTls : SecureSocketOptions.None,
+            cancellationToken).ConfigureAwait(false);
+        // Without a user name, or when the server offers no sign-in, no credentials are sent.
+        if (!string.IsNullOrWhiteSpace(settings.SmtpUser) && client.Capabilities.HasFlag(SmtpCapabilities.Authentication))
         {
-            EnableSsl = settings.SmtpStartTls || settings.SmtpPort == 465,
-            Timeout = 30_000,
-        };
-        // Without a user name the server is contacted with no credentials.
-        if (!string.IsNullOrWhiteSpace(settings.SmtpUser))
-        {
-            client.Credentials = new NetworkCredential(settings.SmtpUser.Trim(), _secrets().SmtpPassword);
+            await client.AuthenticateAsync(new NetworkCredential(settings.SmtpUser.Trim(), _secrets().SmtpPassword), cancellationToken).ConfigureAwait(false);
         }
 
-        await client.SendMailAsync(message, cancellationToken).ConfigureAwait(false);
+        await client.SendAsync(MimeMessage.CreateFromMailMessage(message), cancellationToken).ConfigureAwait(false);
+        await client.DisconnectAsync(true, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -144,10 +144,13 @@ public sealed class SecurityHost : IHostedService, IDisposable
         return Task.CompletedTask;
     }
 
-    public Task StopAsync(CancellationToken cancellationToken)
+    public async Task StopAsync(CancellationToken cancellationToken)
     {
+        // Completing the writer first lets the pump send what is queued before Dispose cancels it;
+        // the host's stop token bounds the wait.
+        _queue.Writer.TryComplete();
+        await Task.WhenAny(_consumer ?? Task.CompletedTask, Task.Delay(Timeout.Infinite, cancellationToken)).ConfigureAwait(false);
         Dispose();
-        return Task.CompletedTask;
     }
 
     public void Dispose()
@@ -158,8 +161,8 @@ public sealed class SecurityHost : IHostedService, IDisposable
         _timer?.Dispose();
         _timer = null;
         _stop.Cancel();
-        // Completing the writer lets the pump drain and end. Post after this point is silently
-        // refused.
+        // Completing the writer ends the pump, if StopAsync has not already. Post after this
+        // point is silently refused.
         _queue.Writer.TryComplete();
     }
 

@@ -53,8 +53,8 @@ public static class JellyfinUserCompat
         if (string.IsNullOrEmpty(policy.AuthenticationProviderId) || string.IsNullOrEmpty(policy.PasswordResetProviderId))
         {
             var current = users.GetUserById(userId) is { } user ? users.GetUserPolicy(user) : null;
-            policy.AuthenticationProviderId ??= current?.AuthenticationProviderId;
-            policy.PasswordResetProviderId ??= current?.PasswordResetProviderId;
+            if (string.IsNullOrEmpty(policy.AuthenticationProviderId)) policy.AuthenticationProviderId = current?.AuthenticationProviderId;
+            if (string.IsNullOrEmpty(policy.PasswordResetProviderId)) policy.PasswordResetProviderId = current?.PasswordResetProviderId;
         }
 
         // Blocks on the async call; callers on a thread that needs to resume the task can
@@ -79,8 +79,8 @@ public static class JellyfinUserCompat
         // A new user's own policy holds the providers the server assigned, so missing ids come
         // from it rather than staying empty.
         var template = users.GetUserPolicy(created);
-        policy.AuthenticationProviderId ??= template.AuthenticationProviderId;
-        policy.PasswordResetProviderId ??= template.PasswordResetProviderId;
+        if (string.IsNullOrEmpty(policy.AuthenticationProviderId)) policy.AuthenticationProviderId = template.AuthenticationProviderId;
+        if (string.IsNullOrEmpty(policy.PasswordResetProviderId)) policy.PasswordResetProviderId = template.PasswordResetProviderId;
         await users.UpdatePolicyAsync(created.Id, policy).ConfigureAwait(false);
         // Rereading returns the user with the policy just applied; the created object is the
         // fallback.

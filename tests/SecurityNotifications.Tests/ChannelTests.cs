@@ -1,5 +1,8 @@
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using SecurityNotifications.Core;
@@ -130,5 +133,58 @@ public class ChannelTests
         result = false;
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => channel.SendAsync("T", "B", Severity.High, CancellationToken.None));
         Assert.Contains("Registration did not send", error.Message, StringComparison.Ordinal);
+    }
+
+    [Fact]
+    public async Task EmailOnPort465IsSentOverTlsFromTheFirstByte()
+    {
+        // A server on 465 speaks TLS at once; its self-signed certificate is trusted while the test runs.
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        using var trusted = X509CertificateLoader.LoadCertificate(certificate.RawData);
+        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        roots.Open(OpenFlags.ReadWrite);
+        roots.Add(trusted);
+        var listener = new TcpListener(IPAddress.Loopback, 465);
+        listener.Start();
+        try
+        {
+            var server = Task.Run(async () =>
+            {
+                using var peer = await listener.AcceptTcpClientAsync();
+                using var tls = new SslStream(peer.GetStream());
+                await tls.AuthenticateAsServerAsync(certificate);
+                using var reader = new StreamReader(tls);
+                using var writer = new StreamWriter(tls) { NewLine = "\r\n", AutoFlush = true };
+                await writer.WriteLineAsync("220 127.0.0.1");
+                var lines = new List<string>();
+                var data = false;
+                while (await reader.ReadLineAsync() is { } line && line != "QUIT")
+                {
+                    lines.Add(line);
+                    if (data && line != ".") continue;
+                    data = line == "DATA";
+                    await writer.WriteLineAsync(data ? "354 go on" : "250 ok");
+                }
+
+                await writer.WriteLineAsync("221 bye");
+                return lines;
+            });
+            var settings = new PluginConfiguration { EmailEnabled = true, EmailTo = "a@x.test", SmtpHost = "127.0.0.1", SmtpPort = 465, SmtpFrom = "jellyfin@x.test" };
+
+            await new EmailChannel(() => settings, () => new Secrets(), null).SendAsync("Alert", "body line", Severity.High, CancellationToken.None);
+            var lines = await server;
+            Assert.Contains("RCPT TO:<a@x.test>", lines);
+            Assert.Contains("body line", lines);
+        }
+        finally
+        {
+            listener.Stop();
+            roots.Remove(trusted);
+        }
     }
 }

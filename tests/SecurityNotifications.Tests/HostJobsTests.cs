@@ -3,9 +3,13 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using JellyfinHost;
+using MediaBrowser.Controller.Library;
+using MediaBrowser.Model.Users;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using SecurityNotifications.Core;
 using SecurityNotifications.Jellyfin;
+using SecurityNotifications.Platform;
 
 namespace SecurityNotifications.Tests;
 
@@ -132,6 +136,19 @@ public sealed class HostJobsTests : IAsyncLifetime
         spoofed.Headers.Add("X-Forwarded-For", "127.0.0.1");
         await _http.SendAsync(spoofed);
         await Expect("R19", "Spoofed proxy headers from 127.0.0.1");
+    }
+
+    [Fact]
+    public async Task PolicySavedWithEmptyProviderIdsKeepsTheServersProviders()
+    {
+        var users = _app.Services.GetRequiredService<IUserManager>();
+        var user = await users.CreateUser("erin", new UserPolicy { AuthenticationProviderId = string.Empty, PasswordResetProviderId = string.Empty });
+        var assigned = users.GetUserPolicy(user);
+        Assert.False(string.IsNullOrEmpty(assigned.AuthenticationProviderId) || string.IsNullOrEmpty(assigned.PasswordResetProviderId));
+
+        users.UpdateUserPolicy(user.Id, new UserPolicy { EnableMediaPlayback = false, AuthenticationProviderId = string.Empty, PasswordResetProviderId = string.Empty });
+        var saved = users.GetUserPolicy(user);
+        Assert.Equal((false, assigned.AuthenticationProviderId, assigned.PasswordResetProviderId), (saved.EnableMediaPlayback, saved.AuthenticationProviderId, saved.PasswordResetProviderId));
     }
 
     [Fact]
