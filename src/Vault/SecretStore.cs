@@ -34,8 +34,8 @@ public sealed class SecretStore
     private readonly string _product;
 
     /// <summary>
-    /// Null until the first Load that reads the file or finds none; after that the file is not
-    /// reread, so edits made to it outside this class go unseen until restart.
+    /// Null until the first Load; after that the file is not reread, so edits made to it outside
+    /// this class go unseen until restart.
     /// </summary>
     private Dictionary<string, string>? _items;
     private byte[]? _key;
@@ -92,7 +92,7 @@ public sealed class SecretStore
                 gcm.Decrypt(box.AsSpan(0, 12), box.AsSpan(28), box.AsSpan(12, 16), cipher, Aad(name));
                 return Encoding.UTF8.GetString(cipher);
             }
-            catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException or OverflowException)
+            catch (Exception ex) when (ex is CryptographicException or FormatException or ArgumentException)
             {
                 // Key or server id changed: report the loss, keep the rest.
                 Warning?.Invoke("secretul " + name + " nu se poate decripta (cheia sau id-ul serverului s-a schimbat); reintrodu-l in pagina plugin-ului");
@@ -130,12 +130,6 @@ public sealed class SecretStore
         lock (_lock)
         {
             var items = Load();
-            // A file there but unreadable is not written over, or the secrets in it would be lost.
-            if (_items is null)
-            {
-                throw new IOException("fisierul secrets.enc.json nu se poate citi; secretul " + name + " nu s-a salvat");
-            }
-
             if (string.IsNullOrEmpty(value))
             {
                 // Removing an absent name returns early, so clearing something never stored does
@@ -199,17 +193,13 @@ public sealed class SecretStore
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // A file that cannot be read now is not cached, so the next call reads it again. JSON
-            // that does not parse is cached as empty, and the next Set replaces the file.
+            // A read failure leaves an empty cache, and the next Set overwrites the file with only
+            // the new entry.
             Warning?.Invoke("fisierul secrets.enc.json nu se poate citi: " + ex.Message);
-            if (ex is not JsonException)
-            {
-                return items;
-            }
         }
 
-        // A read that worked, or JSON that does not parse, is cached, so the file is read at
-        // most once per instance.
+        // The result is cached even after a failure, so the file is read at most once per
+        // instance.
         return _items = items;
     }
 
